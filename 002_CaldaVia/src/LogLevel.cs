@@ -1,0 +1,7 @@
+namespace CaldaVia
+{
+    public enum LogLevel
+    {
+        Trace, InfoLevel, WarningLevel, ErrorLevel
+    }
+}

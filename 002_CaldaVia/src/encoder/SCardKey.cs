@@ -1,0 +1,53 @@
+using System;
+using libPCSC;
+
+namespace CaldaVia.encoder
+{
+    public struct SCardKey : IEquatable<SCardKey>
+    {
+        public byte[] Key { get; set; }
+        public int KeyNo { get; set; }
+        public int KeyVersion { get; set; }
+
+        public int Length => Key.Length;
+
+        public byte this[int i] => Key[i];
+
+        public override string ToString()
+        {
+            return ByteBuffer.HexStringFromBytes(Key, "");
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj is null) return false;
+            return (obj as SCardKey?).GetValueOrDefault().Key == Key;
+        }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                var hashCode = Key != null ? Key.GetHashCode() : 0;
+                hashCode = (hashCode * 397) ^ KeyNo;
+                hashCode = (hashCode * 397) ^ KeyVersion;
+                return hashCode;
+            }
+        }
+
+        public static bool operator ==(SCardKey left, SCardKey right)
+        {
+            return left.Equals(right);
+        }
+
+        public static bool operator !=(SCardKey left, SCardKey right)
+        {
+            return !(left == right);
+        }
+
+        public bool Equals(SCardKey other)
+        {
+            return other.Key == Key;
+        }
+    }
+}
