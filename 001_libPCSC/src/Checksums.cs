@@ -2,6 +2,33 @@ using System;
 
 namespace libPCSC
 {
+    /// <summary>A reflected CRC register of type T, run bit by bit over bytes.</summary>
+    public abstract class CrcBase<T>
+    {
+        protected CrcBase(T initialValue, T polynomial)
+        {
+            InitialValue = initialValue;
+            Polynomial = polynomial;
+        }
+
+        public T InitialValue { get; }
+
+        public T Polynomial { get; }
+
+        public abstract int ChecksumLength { get; }
+
+        public abstract T CalcChecksum(byte @byte, T register);
+
+        /// <summary>Runs the register from InitialValue over all bytes (no final XOR).</summary>
+        public T Calculate(byte[] data)
+        {
+            var register = InitialValue;
+            foreach (var b in data)
+                register = CalcChecksum(b, register);
+            return register;
+        }
+    }
+
     public class Crc16 : CrcBase<ushort>
     {
         public Crc16(ushort initialValue, ushort polynomial) : base(initialValue, polynomial) { }

@@ -5,7 +5,7 @@ namespace CaldaVia
 {
     public static class ErrorHandler
     {
-        private const string ERROR_DAT = "./Data/error.dat";
+        private const string ERROR_DAT = "./data/error.dat";
 
         public static void WriteError(int errorNumber, string message)
         {

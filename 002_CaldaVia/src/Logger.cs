@@ -34,7 +34,7 @@ namespace CaldaVia
         /// <param name="message">The message to log.</param>
         public static void Verbose(string message)
         {
-            if (LogLevel <= LogLevel.Verbose) CoreLogger.Verbose(message);
+            if (LogLevel <= LogLevel.Trace) CoreLogger.Verbose(message);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace CaldaVia
         /// <param name="message">The message to log.</param>
         public static void Warning(string message)
         {
-            if (LogLevel <= LogLevel.Warning) CoreLogger.Warning(message);
+            if (LogLevel <= LogLevel.WarningLevel) CoreLogger.Warning(message);
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ internal static class Program
 
                 CaldaVia.ErrorCode r;
                 r = _master!.FeedCard(Printer, SimPrinter);
-                if (r != ErrorCode.NoError)
+                if (r != ErrorCode.Success)
                     return (int) r;
                 break;
             case OP_EJECT:
@@ -142,7 +142,7 @@ internal static class Program
                 }
 
                 r = _master!.EjectCard(Printer, SimPrinter);
-                if (r != ErrorCode.NoError)
+                if (r != ErrorCode.Success)
                     return (int) r;
                 break;
             case OP_GETID:
@@ -157,7 +157,7 @@ internal static class Program
                 }
 
                 r = _master!.GetUid(Encoder, Timeout);
-                if (r != ErrorCode.NoError)
+                if (r != ErrorCode.Success)
                     return (int) r;
                 break;
             case OP_ENCODE:
@@ -196,7 +196,7 @@ internal static class Program
                 }
 
                 r = _master!.Encode(Printer, Encoder, KeyA, KeyB, Timeout, Uid, SimPrinter);
-                if (r != ErrorCode.NoError)
+                if (r != ErrorCode.Success)
                     return (int) r;
                 break;
 

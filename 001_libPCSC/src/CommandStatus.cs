@@ -1,0 +1,7 @@
+namespace libPCSC
+{
+    public enum CommandStatus
+    {
+        Info, Warning, Error
+    }
+}

@@ -1,0 +1,7 @@
+namespace libPCSC.DesFire
+{
+    public enum FileType
+    {
+        StandardData
+    }
+}
