@@ -13,8 +13,8 @@ if (args.Length < 2)
 var uid = Convert.FromHexString(args[1]);
 Card card = args[0] switch
 {
-    "classic1k" => new Card(uid, Card.StorageAtr(0x01)),
-    "classic4k" => new Card(uid, Card.StorageAtr(0x02)),
+    "classic1k" => new ClassicCard(uid, false),
+    "classic4k" => new ClassicCard(uid, true),
     "desfire" => new Card(uid, [0x3B, 0x81, 0x80, 0x01, 0x80, 0x80]),
     _ => null
 };

@@ -49,6 +49,7 @@ namespace CaldaVia.Tests
 
         [Theory]
         [InlineData("classic1k", "04A1B2C3", "0")]
+        [InlineData("classic4k", "04A1B2C3", "0")]
         [InlineData("desfire", "04A1B2C3D4E5F6", "1")]
         public void GetIdWritesUidAndCardType(string type, string uid, string typeDigit)
         {
