@@ -15,7 +15,7 @@ Card card = args[0] switch
 {
     "classic1k" => new ClassicCard(uid, false),
     "classic4k" => new ClassicCard(uid, true),
-    "desfire" => new Card(uid, [0x3B, 0x81, 0x80, 0x01, 0x80, 0x80]),
+    "desfire" => new DesFireCard(uid),
     _ => null
 };
 if (card == null)
