@@ -6,7 +6,7 @@ using VirtualCard;
 
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: VirtualCard classic1k|classic4k|desfire UID [PORT]");
+    Console.Error.WriteLine("usage: VirtualCard classic1k|classic4k|desfire|ntag213|ultralight UID [PORT]");
     return 2;
 }
 
@@ -16,6 +16,8 @@ Card card = args[0] switch
     "classic1k" => new ClassicCard(uid, false),
     "classic4k" => new ClassicCard(uid, true),
     "desfire" => new DesFireCard(uid),
+    "ntag213" => new PageCard(uid, true),
+    "ultralight" => new PageCard(uid, false),
     _ => null
 };
 if (card == null)

@@ -68,7 +68,7 @@ namespace CaldaVia.Tests
             _process = Process.Start(start)!;
             _process.OutputDataReceived += (_, e) => { lock (_lines) if (e.Data != null) _lines.Add(e.Data); };
             _process.BeginOutputReadLine();
-            Assert.True(WaitFor(() => Lines.Length > 0), "VirtualCard did not connect to vpcd");
+            Assert.True(WaitFor(() => Lines.Length > 0 && new SmartCardFactory().CardPresent(Reader)), "VirtualCard's card is not on the reader");
         }
 
         /// <summary>What the card printed so far.</summary>
