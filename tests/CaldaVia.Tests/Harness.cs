@@ -47,7 +47,11 @@ namespace CaldaVia.Tests
 
         public static string[] Data(string file) => File.ReadAllLines(Path.Combine(DataFolder, file));
 
-        public static void WriteCode(string xml) => File.WriteAllText(Path.Combine(DataFolder, "code.dat"), xml);
+        public static void WriteCode(string xml)
+        {
+            Directory.CreateDirectory(DataFolder);
+            File.WriteAllText(Path.Combine(DataFolder, "code.dat"), xml);
+        }
 
         public static void DeleteCode() => File.Delete(Path.Combine(DataFolder, "code.dat"));
     }
