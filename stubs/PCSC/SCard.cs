@@ -64,12 +64,9 @@ namespace PCSC
 
         public SCardReader(SCardContext context) => _context = context;
 
-        public string ReaderName { get; private set; }
-
         public void Connect(string readerName, SCardShareMode mode, SCardProtocol protocols)
         {
             SCardContext.Check("SCardConnect", Native.SCardConnect(_context.Handle, readerName, (nint)mode, (nint)protocols, out _card, out _protocol));
-            ReaderName = readerName;
         }
 
         /// <summary>The ATR of the connected card.</summary>
