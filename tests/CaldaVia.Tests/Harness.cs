@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -63,29 +62,25 @@ namespace CaldaVia.Tests
         public const string EmptyReader = "Virtual PCD 00 01";
 
         private readonly Process _process;
-        private readonly List<string> _lines = new List<string>();
+        private readonly string _output = Path.GetTempFileName();
 
         public Card(string type, string uid)
         {
-            var start = new ProcessStartInfo(Build.Executable("stubs/VirtualCard", "VirtualCard"), $"{type} {uid}")
-                { RedirectStandardOutput = true, UseShellExecute = false };
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, e) => { lock (_lines) if (e.Data != null) _lines.Add(e.Data); };
-            _process.BeginOutputReadLine();
+            // the card prints before it answers, so its output file is complete when a command has its answer
+            var exe = Build.Executable("stubs/VirtualCard", "VirtualCard");
+            _process = Process.Start("/bin/sh", new[] { "-c", $"exec '{exe}' {type} {uid} > '{_output}'" })!;
             Assert.True(WaitFor(() => Lines.Length > 0 && new SmartCardFactory().CardPresent(Reader)), "VirtualCard's card is not on the reader");
         }
 
         /// <summary>What the card printed so far.</summary>
-        public string[] Lines
-        {
-            get { lock (_lines) return _lines.ToArray(); }
-        }
+        public string[] Lines => File.ReadAllLines(_output);
 
         public void Dispose()
         {
             _process.Kill();
             _process.WaitForExit();
             _process.Dispose();
+            File.Delete(_output);
             WaitFor(() => !new SmartCardFactory().CardPresent(Reader));
         }
 
