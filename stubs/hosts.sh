@@ -13,10 +13,8 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
 fi
 
-if ! pgrep -x cupsd >/dev/null; then
-  cupsd
-  for _ in $(seq 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
-fi
+pgrep -x cupsd >/dev/null || cupsd
+for _ in $(seq 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
 lpstat -p CardPrinter >/dev/null 2>&1 || lpadmin -p CardPrinter -E -v file:///dev/null
 
 if ! pgrep -x pcscd >/dev/null; then
