@@ -28,12 +28,11 @@ namespace CaldaVia.Tests
     internal static class Cli
     {
         public static readonly string Exe = Build.Executable("003_CaldaViaCLI", "CaldaVia_CLI");
-        public static readonly string DataFolder = Path.Combine(Path.GetDirectoryName(Exe)!, "data");
+        public static readonly string DataFolder = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Exe)!, "data")).FullName;
 
         /// <summary>Runs CaldaVia_CLI after clearing its result files (not code.dat); gives the exit code and console output.</summary>
         public static (int ExitCode, string Output) Run(params string[] args)
         {
-            Directory.CreateDirectory(DataFolder);
             foreach (var file in Directory.GetFiles(DataFolder).Where(f => Path.GetFileName(f) != "code.dat"))
                 File.Delete(file);
             var start = new ProcessStartInfo(Exe) { RedirectStandardOutput = true, UseShellExecute = false };
@@ -46,11 +45,7 @@ namespace CaldaVia.Tests
 
         public static string[] Data(string file) => File.ReadAllLines(Path.Combine(DataFolder, file));
 
-        public static void WriteCode(string xml)
-        {
-            Directory.CreateDirectory(DataFolder);
-            File.WriteAllText(Path.Combine(DataFolder, "code.dat"), xml);
-        }
+        public static void WriteCode(string xml) => File.WriteAllText(Path.Combine(DataFolder, "code.dat"), xml);
 
         public static void DeleteCode() => File.Delete(Path.Combine(DataFolder, "code.dat"));
     }
