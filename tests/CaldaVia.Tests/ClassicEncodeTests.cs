@@ -21,8 +21,9 @@ namespace CaldaVia.Tests
         private static string TwoSectors(int fill) => Code(Enumerable.Range(4, 8).Where(b => b % 4 != 3)
             .Select(b => Block(b / 4, b % 4, string.Concat(Enumerable.Repeat($"{b + fill:X2}", 16)))).ToArray());
 
-        private static int Encode(string keyA = KeyA, string uid = Uid) =>
-            Cli.Run("encode", "-p", "CardPrinter", "-e", Card.Reader, "-u", uid, "-a", keyA, "-b", KeyB, "-t", "5").ExitCode;
+        private static int Encode(string keyA = KeyA, string uid = Uid, string keyB = KeyB) =>
+            Cli.Run(new[] { "encode", "-p", "CardPrinter", "-e", Card.Reader, "-u", uid, "-a", keyA, "-t", "5" }
+                .Concat(keyB == null ? new string[0] : new[] { "-b", keyB }).ToArray()).ExitCode;
 
         private static void AssertWritten(Card card, int fill)
         {
@@ -53,18 +54,19 @@ namespace CaldaVia.Tests
         public void EncodeErrors()
         {
             using var card = new Card("classic1k", Uid);
-            var cases = new (string Code, string KeyA, string Uid, int Error)[]
+            var cases = new (string Code, string KeyA, string KeyB, string Uid, int Error)[]
             {
-                (TwoSectors(0), KeyA, "04A1B2C4", 21),
-                (null, KeyA, Uid, 1001),
-                (Code("<BlockBinaryData><SectorID>1</SectorID><BlockID>0</BlockID></BlockBinaryData>"), KeyA, Uid, 60),
-                (TwoSectors(0), "A0A1A2A3A4", Uid, 24)
+                (TwoSectors(0), KeyA, KeyB, "04A1B2C4", 21),
+                (null, KeyA, KeyB, Uid, 1001),
+                (Code("<BlockBinaryData><SectorID>1</SectorID><BlockID>0</BlockID></BlockBinaryData>"), KeyA, KeyB, Uid, 60),
+                (TwoSectors(0), "A0A1A2A3A4", KeyB, Uid, 24),
+                (TwoSectors(0), KeyA, null, Uid, 23)
             };
-            foreach (var (code, keyA, uid, error) in cases)
+            foreach (var (code, keyA, keyB, uid, error) in cases)
             {
                 if (code == null) Cli.DeleteCode();
                 else Cli.WriteCode(code);
-                Assert.Equal(error & 0xFF, Encode(keyA, uid)); // Linux keeps the low byte of an exit code
+                Assert.Equal(error & 0xFF, Encode(keyA, uid, keyB)); // Linux keeps the low byte of an exit code
                 Assert.Equal($"{error}", Cli.Data("error.dat")[0]);
             }
             Assert.DoesNotContain(card.Lines, line => line.Contains("written"));

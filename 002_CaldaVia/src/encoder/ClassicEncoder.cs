@@ -49,7 +49,7 @@ namespace CaldaVia.encoder
                 return ErrorCode.KeyNotFound;
             }
 
-            if (Keys[1].Key.Length < 1)
+            if (Keys.Count < 2 || Keys[1].Key.Length < 1)
             {
                 Logger.Error("#PCSC: KeyB was empty!");
                 return ErrorCode.KeyNotFound;
