@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using libPCSC.Classic;
 using Xunit;
 
 namespace CaldaVia.Tests
@@ -17,9 +19,9 @@ namespace CaldaVia.Tests
         private static string Block(int sector, int block, string data) =>
             $"<BlockBinaryData><SectorID>{sector}</SectorID><BlockID>{block}</BlockID><BinaryData>{data}</BinaryData></BlockBinaryData>";
 
-        /// <summary>Sectors 1 and 2, blocks 0 to 2, each block filled with its number plus the fill byte.</summary>
-        private static string TwoSectors(int fill) => Code(Enumerable.Range(4, 8).Where(b => b % 4 != 3)
-            .Select(b => Block(b / 4, b % 4, string.Concat(Enumerable.Repeat($"{b + fill:X2}", 16)))).ToArray());
+        /// <summary>Sectors 1 and 2, blocks 0 to 2, each block filled with its number plus the fill byte (hex digits in the format).</summary>
+        private static string TwoSectors(int fill, string format = "X2") => Code(Enumerable.Range(4, 8).Where(b => b % 4 != 3)
+            .Select(b => Block(b / 4, b % 4, string.Concat(Enumerable.Repeat((b + fill).ToString(format), 16)))).ToArray());
 
         private static int Encode(string keyA = KeyA, string uid = Uid, string keyB = KeyB) =>
             Cli.Run(new[] { "encode", "-p", "CardPrinter", "-e", Card.Reader, "-u", uid, "-a", keyA, "-t", "5" }
@@ -42,8 +44,8 @@ namespace CaldaVia.Tests
             Assert.Contains($"block 7 written: {Trailer}", card.Lines);
             Assert.Contains($"block 11 written: {Trailer}", card.Lines);
 
-            // the trailers now open only with the given key A and deny trailer writes
-            Cli.WriteCode(TwoSectors(0x40));
+            // the trailers now open only with the given key A and deny trailer writes; lowercase hex data
+            Cli.WriteCode(TwoSectors(0x40, "x2"));
             Assert.Equal(0, Encode());
             Assert.Equal("0", Cli.Data("error.dat")[0]);
             AssertWritten(card, 0x40);
@@ -70,6 +72,17 @@ namespace CaldaVia.Tests
                 Assert.Equal($"{error}", Cli.Data("error.dat")[0]);
             }
             Assert.DoesNotContain(card.Lines, line => line.Contains("written"));
+
+            // sector 2's block 8 may not be written (access bits 010): the encode fails before sector 1 is written
+            using (var classic = new MifareClassic(Card.Reader))
+            {
+                Assert.True(classic.LoadKey(KeyStructure.VolatileMemory, 0, Convert.FromHexString("FFFFFFFFFFFF")));
+                Assert.True(classic.Authenticate(11, ClassicKeyType.KeyA, 0));
+                Assert.True(classic.Write(11, Convert.FromHexString("FFFFFFFFFFFFEF078169FFFFFFFFFFFF")));
+            }
+            Cli.WriteCode(TwoSectors(0));
+            Assert.Equal(12, Encode());
+            Assert.Single(card.Lines, line => line.Contains("written"));
         }
     }
 }

@@ -233,7 +233,10 @@ namespace CaldaVia.encoder
             sector.AccessConditions[2].KeyNum = GetKeyNumber(sector.AccessConditions[2].WriteKey, sector.KeyOrigin);
             sector.AccessConditions[3].KeyNum = GetKeyNumber(sector.AccessConditions[3].WriteKey, sector.KeyOrigin);
 
-            return true;
+            for (var i = 0; i < 3; i++)
+                if (sector.AccessConditions[i].WriteAccess == Access.Deny) return false;
+
+            return sector.AccessConditions[3].WriteAccess != Access.Deny || sector.KeyOrigin == KeyOrigin.SAM;
         }
 
         private static byte GetKeyNumber(ClassicKeyType keyType, KeyOrigin keyOrigin)

@@ -33,7 +33,7 @@ namespace CaldaVia.encoder
 		private static int GetHexVal(char hex)
 		{
 			var val = (int)hex;
-			return val - (val < 58 ? 48 : 55);
+			return val - (val < 58 ? 48 : val < 97 ? 55 : 87);
 		}
 
 		public void Dispose() => Card?.Dispose();
