@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using libPCSC;
 
 namespace CaldaVia.encoder
@@ -21,14 +22,14 @@ namespace CaldaVia.encoder
         public override bool Equals(object obj)
         {
             if (obj is null) return false;
-            return (obj as SCardKey?).GetValueOrDefault().Key == Key;
+            return Equals((obj as SCardKey?).GetValueOrDefault());
         }
 
         public override int GetHashCode()
         {
             unchecked
             {
-                var hashCode = Key != null ? Key.GetHashCode() : 0;
+                var hashCode = StructuralComparisons.StructuralEqualityComparer.GetHashCode(Key);
                 hashCode = (hashCode * 397) ^ KeyNo;
                 hashCode = (hashCode * 397) ^ KeyVersion;
                 return hashCode;
@@ -47,7 +48,7 @@ namespace CaldaVia.encoder
 
         public bool Equals(SCardKey other)
         {
-            return other.Key == Key;
+            return StructuralComparisons.StructuralEqualityComparer.Equals(other.Key, Key);
         }
     }
 }
