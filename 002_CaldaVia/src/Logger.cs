@@ -13,13 +13,13 @@ namespace CaldaVia
 
         static Logger()
         {
-            CoreLogger = new LoggerConfiguration().WriteTo.Console(
-                                                      restrictedToMinimumLevel: LogEventLevel.Debug,
+            CoreLogger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Console(
+                                                      restrictedToMinimumLevel: LogEventLevel.Verbose,
                                                       outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"
                                                   )
                                                   .WriteTo.File(
                                                       LOGFILE_NAME,
-                                                      restrictedToMinimumLevel: LogEventLevel.Debug,
+                                                      restrictedToMinimumLevel: LogEventLevel.Verbose,
                                                       rollingInterval: RollingInterval.Day,
                                                       retainedFileCountLimit: 31,
                                                       rollOnFileSizeLimit: true,
