@@ -42,6 +42,8 @@ namespace libPCSC
                             default: return CommandStatus.Error;
                         }
                     }
+                case 0x92: return sw2 <= 0x0F ? CommandStatus.Info : CommandStatus.Error;
+                case 0x9F: return sw2 == 0x00 || sw2 == 0x04 ? CommandStatus.Error : CommandStatus.Info;
                 default: return CommandStatus.Error;
             }
         }

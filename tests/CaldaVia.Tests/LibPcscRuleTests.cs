@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CaldaVia.Tests
 {
-    /// <summary>libPCSC's checksums and CMAC against known values.</summary>
+    /// <summary>libPCSC's checksums and CMAC against known values, and its status words.</summary>
     public class LibPcscRuleTests
     {
         private static readonly byte[] Digits = Encoding.ASCII.GetBytes("123456789");
@@ -30,6 +30,18 @@ namespace CaldaVia.Tests
         {
             var key = Convert.FromHexString("2B7E151628AED2A6ABF7158809CF4F3C");
             Assert.Equal(mac, Convert.ToHexString(MifareDesFire.Cmac(KeyType.Aes, key, new byte[16], Convert.FromHexString(message))));
+        }
+
+        [Theory]
+        [InlineData(0x92, 0x03, CommandStatus.Info)]
+        [InlineData(0x92, 0x40, CommandStatus.Error)]
+        [InlineData(0x9F, 0x10, CommandStatus.Info)]
+        [InlineData(0x9F, 0x00, CommandStatus.Error)]
+        public void StatusWordSuccessOrError(byte sw1, byte sw2, CommandStatus status)
+        {
+            var statusWord = new StatusWord(sw1, sw2);
+            Assert.Equal(status, statusWord.Status);
+            Assert.Equal(status == CommandStatus.Info, statusWord.Message.StartsWith("Info"));
         }
     }
 }

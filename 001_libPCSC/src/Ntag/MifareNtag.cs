@@ -33,7 +33,7 @@ namespace libPCSC.Ntag
         public byte[] GetVersion()
         {
             var res = SendCommand(0xff, 0x60, 0x00, 0x00, null, 0x00);
-            if (!res.HasData)
+            if (!res.HasData || res.Data.Length < 8)
                 return null;
             var res1 = res.Data;
             VendorId = res1[1];
