@@ -27,7 +27,7 @@ namespace CaldaVia.Tests
 
     internal static class Cli
     {
-        public static readonly string Exe = Build.Executable("003_CaldaViaCLI", "CaldaVia_CLI");
+        public static readonly string Exe = Build.Executable("CaldaVia_CLI", "CaldaVia_CLI");
         public static readonly string DataFolder = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Exe)!, "data")).FullName;
 
         /// <summary>Runs CaldaVia_CLI after clearing its result files (not code.dat); gives the exit code and console output.</summary>
