@@ -43,27 +43,27 @@ namespace CaldaVia.encoder
 
         public override ErrorCode SaltoEncode(XmlDocument doc)
         {
-            if (Keys[0].Key.Length < 1)
+            if (Keys[KEY_A].Key.Length < 1)
             {
                 Logger.Error("#PCSC: KeyA was empty!");
                 return ErrorCode.KeyNotFound;
             }
 
-            if (Keys.Count < 2 || Keys[1].Key.Length < 1)
+            if (Keys.Count < 2 || Keys[KEY_B].Key.Length < 1)
             {
                 Logger.Error("#PCSC: KeyB was empty!");
                 return ErrorCode.KeyNotFound;
             }
 
-            if (Keys[0].Key.Length != 6)
+            if (Keys[KEY_A].Key.Length != 6)
             {
-                Logger.Error($"#PCSC: KeyA has wrong length ({Keys[0].Key.Length})");
+                Logger.Error($"#PCSC: KeyA has wrong length ({Keys[KEY_A].Key.Length})");
                 return ErrorCode.KeyAWrongLen;
             }
 
-            if (Keys[1].Key.Length != 6)
+            if (Keys[KEY_B].Key.Length != 6)
             {
-                Logger.Error($"#PCSC: KeyB has wrong length ({Keys[1].Key.Length})");
+                Logger.Error($"#PCSC: KeyB has wrong length ({Keys[KEY_B].Key.Length})");
                 return ErrorCode.KeyBWrongLen;
             }
 
@@ -355,8 +355,8 @@ namespace CaldaVia.encoder
                 sectorList[j] = sector;
             }
 
-            Array.Copy(Keys[0].Key, 0, trailer, 0, 6);
-            Array.Copy(Keys[1].Key, 0, trailer, 10, 6);
+            Array.Copy(Keys[KEY_A].Key, 0, trailer, 0, 6);
+            Array.Copy(Keys[KEY_B].Key, 0, trailer, 10, 6);
             Array.Copy(CLASSIC_ACCESS_BITS, 0, trailer, 6, 4);
 
             foreach (var sector in sectorList)
