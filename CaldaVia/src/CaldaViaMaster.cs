@@ -18,7 +18,7 @@ namespace CaldaVia
         public const string CODE_DAT = "./data/code.dat";
         public const string UID_DAT = "./data/uid.dat";
         private encoder.SmartCardEncoder _smartCardEncoder;
-        private readonly SmartCardFactory _sCardF = new SmartCardFactory();
+        private readonly SmartCardFactory _smartCardFactory = new SmartCardFactory();
         private CardType _type;
         private byte[] _cardUid;
         private ICardPrinter _printer;
@@ -189,7 +189,7 @@ namespace CaldaVia
                 return ErrorCode.EncoderNotFound;
             }
 
-            var atr = _sCardF.GetAtr(encoderName);
+            var atr = _smartCardFactory.GetAtr(encoderName);
             if (atr == null)
             {
                 Logger.Error("#PCSC: Unable to obtain ATR from reader");
@@ -245,7 +245,7 @@ namespace CaldaVia
                 return ErrorCode.EncoderNotFound;
             }
 
-            if (!_sCardF.ValidReader(encoderName))
+            if (!_smartCardFactory.ValidReader(encoderName))
             {
                 Logger.Error($"#PCSC: Reader <{encoderName}> is not known to the system");
                 return ErrorCode.EncoderNotFound;
@@ -259,7 +259,7 @@ namespace CaldaVia
                 to *= 1000;
                 watch.Start();
 
-                while (!_sCardF.CardPresent(encoderName))
+                while (!_smartCardFactory.CardPresent(encoderName))
                 {
                     if (watch.ElapsedMilliseconds > to)
                     {
@@ -279,7 +279,7 @@ namespace CaldaVia
 
             Logger.Info($"#PCSC: Card was detected within {watch.ElapsedMilliseconds} ms");
 
-            Logger.Info("#PCSC: ATR = " + ByteBuffer.HexStringFromBytes(_sCardF.GetAtr(encoderName), " "));
+            Logger.Info("#PCSC: ATR = " + ByteBuffer.HexStringFromBytes(_smartCardFactory.GetAtr(encoderName), " "));
 
             return CheckTag(encoderName);
         }
@@ -322,7 +322,7 @@ namespace CaldaVia
                         Logger.Error(e.Message);
                     }
 
-                    switch (DetectCard(_sCardF.GetAtr(encoderName)))
+                    switch (DetectCard(_smartCardFactory.GetAtr(encoderName)))
                     {
                         case CardType.MifareClassic1K:
                         case CardType.MifareClassic4k:
@@ -373,15 +373,15 @@ namespace CaldaVia
                 }
                 else
                 {
-                    string uidEx; // Card-UID
-                    if ((uidEx = _cardUid.ToHexString()) == null || uidEx.Length == 0)
+                    string cardUid;
+                    if ((cardUid = _cardUid.ToHexString()) == null || cardUid.Length == 0)
                     {
                         Logger.Error("#PCSC: Could not translate UID to HEX.");
                         retCode = ErrorCode.NoUid;
                     }
-                    else if (uidEx.Length != uid.Length || uid != uidEx)
+                    else if (cardUid.Length != uid.Length || uid != cardUid)
                     {
-                        Logger.Error($"#PCSC: Card-UID and expected UID do not match [Card-UID: {uidEx}, expc. UID: {uid}]");
+                        Logger.Error($"#PCSC: Card-UID and expected UID do not match [Card-UID: {cardUid}, expc. UID: {uid}]");
                         if (!simulatePrinter) EjectCard(printerName);
                         retCode = ErrorCode.CardMismatch;
                     }
@@ -425,7 +425,7 @@ namespace CaldaVia
 
         public string[] GetEncoderNames()
         {
-            return _sCardF.GetReaders();
+            return _smartCardFactory.GetReaders();
         }
 
         public void Dispose()

@@ -56,12 +56,12 @@ namespace CaldaVia.encoder
             }
 
             if (!ParseData(doc, out var fileId, out var fileOffset, out var data)) return ErrorCode.DataMalformed;
-            if (!Authenticate_Picc()) return ErrorCode.EncoderWriteError;
+            if (!AuthenticatePicc()) return ErrorCode.EncoderWriteError;
 
             if (!DesfireCard.FormatPicc()) return ErrorCode.EncoderWriteError;
             Logger.Info("#PCSC: Format PICC     -> SUCCESS");
 
-            if (!Authenticate_Picc()) return ErrorCode.EncoderWriteError;
+            if (!AuthenticatePicc()) return ErrorCode.EncoderWriteError;
 
             if (!CreateApp(AID)) return ErrorCode.EncoderWriteError;
 
@@ -129,7 +129,7 @@ namespace CaldaVia.encoder
         }
 
 
-        private bool Authenticate_Picc()
+        private bool AuthenticatePicc()
         {
             if (DesfireCard.Authenticate(_defaultKey, 0, 0, KeyType.TripleDes))
             {

@@ -35,14 +35,14 @@ namespace libPCSC.Ntag
             var res = SendCommand(0xff, 0x60, 0x00, 0x00, null, 0x00);
             if (!res.HasData || res.Data.Length < 8)
                 return null;
-            var res1 = res.Data;
-            VendorId = res1[1];
-            ProductType = res1[2];
-            ProductSubtype = res1[3];
-            MajorVersion = res1[4];
-            MinorVersion = res1[5];
-            StorageSize = res1[6];
-            ProtocolType = res1[7];
+            var version = res.Data;
+            VendorId = version[1];
+            ProductType = version[2];
+            ProductSubtype = version[3];
+            MajorVersion = version[4];
+            MinorVersion = version[5];
+            StorageSize = version[6];
+            ProtocolType = version[7];
             switch (StorageSize)
             {
                 case 0x0F:
@@ -58,7 +58,7 @@ namespace libPCSC.Ntag
                     SubType = NtagType.Unknown;
                     break;
             }
-            return res1;
+            return version;
         }
         /// <summary>
         /// Use NTAG_I2C_PASSTHROUGH_READ command to dynamically select the NTAG IC in case more than one tag is present in the RF field.
