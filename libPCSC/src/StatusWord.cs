@@ -21,7 +21,7 @@ namespace libPCSC
             Status = StatusParser.GetCommandStatus(Sw1, Sw2);
         }
 
-        public override bool Equals(object obj) => obj is StatusWord ? ((StatusWord)obj).Sw1 == Sw1 && ((StatusWord)obj).Sw2 == Sw2 : false;
+        public override bool Equals(object obj) => obj is StatusWord other && other.Sw1 == Sw1 && other.Sw2 == Sw2;
         public override int GetHashCode()
         {
             var hashCode = 1269005361;

@@ -310,13 +310,11 @@ namespace CaldaVia.encoder
 
         private static byte[] GetConditionBytes(IReadOnlyList<byte> buffer)
         {
-            byte[] arr = {
+            return new[] {
                 (byte)(buffer[7] >> 4),
                 (byte)(buffer[8] & 0x0F),
                 (byte)(buffer[8] >> 4)
             };
-
-            return arr;
         }
 
         private static bool[] GetConditionBits(byte blockNo, IReadOnlyList<byte> c)

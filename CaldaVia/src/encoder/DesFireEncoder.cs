@@ -209,11 +209,9 @@ namespace CaldaVia.encoder
             return false;
         }
 
-        private bool WriteData(byte[] data, int offset, int fileId)
+        private bool WriteData(byte[] data, int offset, byte fileId)
         {
-            var fid = (byte)fileId;
-
-            if (DesfireCard.WriteData(fid, offset, data.Length, data))
+            if (DesfireCard.WriteData(fileId, offset, data.Length, data))
                 Logger.Info($"#PCSC: WriteData       -> SUCCESS [{data.Length} bytes written]");
             else
             {
@@ -232,9 +230,8 @@ namespace CaldaVia.encoder
 
                 file.Communication = FILE_MODE;
                 file.AccessRights = AccessRights.GetFromValue(FILE_ACCESS);
-                var result = DesfireCard.CreateStdDataFile(file);
 
-                if (result)
+                if (DesfireCard.CreateStdDataFile(file))
                 {
                     Logger.Info($"#PCSC: CreateFile      -> SUCCESS [ID: 0x{fileId:X2}, Size: {fileSize} bytes]");
                 }
