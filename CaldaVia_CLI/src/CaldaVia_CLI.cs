@@ -125,8 +125,7 @@ internal static class Program
                     return (int) StatusCode.MissingArgument;
                 }
 
-                CaldaVia.ErrorCode r;
-                r = _master!.FeedCard(Printer, SimPrinter);
+                var r = _master!.FeedCard(Printer, SimPrinter);
                 if (r != ErrorCode.Success)
                     return (int) r;
                 break;
